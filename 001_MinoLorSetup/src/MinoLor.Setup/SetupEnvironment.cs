@@ -49,10 +49,10 @@ internal sealed class SetupEnvironment
         Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86), VendorFolder, AppName);
 
     public static ISetupRegistryKey OpenMachineRoot() => RegistryHiveForTests?.Invoke(RegistryHive.LocalMachine)
-        ?? new WindowsSetupRegistryKey(RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64), writable: true);
+        ?? new WindowsSetupRegistryKey(RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64), ownsKey: true);
 
     internal static ISetupRegistryKey OpenUserRoot() => RegistryHiveForTests?.Invoke(RegistryHive.CurrentUser)
-        ?? new WindowsSetupRegistryKey(Registry.CurrentUser, writable: false);
+        ?? new WindowsSetupRegistryKey(Registry.CurrentUser, ownsKey: false);
 
     public static SetupEnvironment CreateReal(bool? elevated = null)
     {

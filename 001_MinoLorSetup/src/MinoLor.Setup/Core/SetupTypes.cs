@@ -48,4 +48,5 @@ internal enum UpdaterOutcome
     Aborted = 5,
     RolledBack = 6,
     Failed = 7,
+    VersionDiscarded = 8,
 }

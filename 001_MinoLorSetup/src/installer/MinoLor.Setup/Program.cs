@@ -74,7 +74,7 @@ static class Program
         var confirmed = o.Confirmed;
         if (o.Uninstall && !o.Silent && !o.Confirmed)
         {
-            var (go, alsoData) = SetupForm.ConfirmUninstall(settingsDir, withPurge: true);
+            var (go, alsoData) = SetupForm.ConfirmUninstall(settingsDir, offerPurge: true);
             if (!go)
                 return (int)SetupExit.Ok; // 사용자가 취소했다 — 아무 일도 하지 않는다
             purge = alsoData;
@@ -324,7 +324,7 @@ static class Program
         if (onSlot) Updater.DeleteOldUpdaterCopies(machine, Path.GetDirectoryName(selfExe));
 
         var outcome = o.ApplyUpdate ? Updater.Apply(env, o.UpdateRequest, updater)
-                                    : Updater.Recover(env, updater, launch: !o.NoLaunch);
+                                    : Updater.Recover(env, updater, launchApp: !o.NoLaunch);
 
         // 대기 중인 업데이트가 없으면 이 복사본의 폴더는 다음 재시작 때 지운다
         if (onSlot && !env.IsSandbox && !File.Exists(machine.PendingFile))
@@ -393,7 +393,7 @@ static class Program
         return 0;
     }
 
-    private static string Quote(string s) => s.Length > 0 && !s.Contains(' ') && !s.Contains('"') ? s : "\"" + s.Replace("\"", "") + "\"";
+    internal static string Quote(string s) => s.Length > 0 && !s.Contains(' ') && !s.Contains('"') ? s : "\"" + s.Replace("\"", "") + "\"";
 
     private static Func<Stream> PayloadSource(Options o)
     {
@@ -474,7 +474,7 @@ static class Program
         bool purge = o.Purge;
         if (!o.Silent && !o.Stage2 && !o.Confirmed)
         {
-            var (go, alsoData) = SetupForm.ConfirmUninstall(env.SettingsDir, withPurge: !Elevation.IsElevated());
+            var (go, alsoData) = SetupForm.ConfirmUninstall(env.SettingsDir, offerPurge: !Elevation.IsElevated());
             if (!go) return (int)SetupExit.Ok; // 사용자가 취소했다 — 아무 일도 하지 않는다
             purge = alsoData;
         }
