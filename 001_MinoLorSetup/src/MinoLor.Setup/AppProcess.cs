@@ -62,7 +62,8 @@ internal sealed partial class AppProcess : IDisposable
 
     private static AppProcess? StartAsShellUser(string exe, string workingDir, IReadOnlyList<string> args)
     {
-        var shell = GetShellWindow();
+        // Without a shell window (no Explorer shell, as under Wine) the desktop window's process stands for the user.
+        var shell = GetShellWindow() is var window and not 0 ? window : GetDesktopWindow();
         if (shell == 0 || GetWindowThreadProcessId(shell, out var shellPid) == 0) return null;
         using var shellProcess = OpenProcess(ProcessQueryLimitedInformation, false, shellPid);
         if (shellProcess.IsInvalid || !OpenProcessToken(shellProcess, TokenDuplicate, out var shellToken)) return null;
@@ -107,6 +108,9 @@ internal sealed partial class AppProcess : IDisposable
 
     [LibraryImport("user32.dll")]
     private static partial nint GetShellWindow();
+
+    [LibraryImport("user32.dll")]
+    private static partial nint GetDesktopWindow();
 
     [LibraryImport("user32.dll")]
     private static partial uint GetWindowThreadProcessId(nint window, out uint processId);

@@ -11,6 +11,21 @@ internal static partial class Native
 
     public static void CreateShortcut(string lnk, string target, string workingDir, string description)
     {
+        // The shell link object lives in a single-threaded apartment; off one, it runs on its own STA thread.
+        if (Thread.CurrentThread.GetApartmentState() != ApartmentState.STA)
+        {
+            Exception? failure = null;
+            var sta = new Thread(() =>
+            {
+                try { CreateShortcut(lnk, target, workingDir, description); }
+                catch (Exception e) { failure = e; }
+            });
+            sta.SetApartmentState(ApartmentState.STA);
+            sta.Start();
+            sta.Join();
+            if (failure is not null) throw failure;
+            return;
+        }
         var link = (IShellLinkW)new ShellLink();
         try
         {

@@ -4,7 +4,7 @@ namespace MinoLor.Setup;
 
 /// <summary>What one updater run works with: its update areas, the running build, how it reaches the server and
 /// starts the app, and the timeouts and retries that fit an app's start.</summary>
-internal sealed class UpdaterOptions
+internal sealed record UpdaterOptions
 {
     public required UpdateLocations Machine { get; init; }
     public UpdateLocations? User { get; init; }
