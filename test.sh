@@ -8,7 +8,7 @@ fi
 dotnet publish tests/MinoLor.Tests -c Release -o out/tests
 export WINEDEBUG=-all WINEPREFIX="${WINEPREFIX:-$HOME/.wine-minolor}"
 set +e
-timeout 1800 xvfb-run -a /usr/lib/wine/wine64 out/tests/MinoLor.Tests.exe | tee out/tests.log
+timeout 600 xvfb-run -a /usr/lib/wine/wine64 out/tests/MinoLor.Tests.exe | tee out/tests.log
 code=${PIPESTATUS[0]}
 set -e
 # xunit's summary as the plain closing line: "N passed, N failed".

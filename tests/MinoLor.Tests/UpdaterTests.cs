@@ -21,7 +21,7 @@ public class UpdaterTests : SetupSandbox
         var ready = TestFiles.Stage(_user, archive, keepArchive: true);
         _latest = TestFiles.Latest(archive);
         UpdateRequestStore.WriteRequest(_user, new UpdateRequest(UpdateRequest.CurrentSchema, TestFiles.Version, TestFiles.Sequence,
-            Env.InstallDir, ready.Folder, false, "nonce-0123456789", 0, [], -1, DateTimeOffset.UtcNow));
+            Env.InstallDir, ready.Folder, true, "nonce-0123456789", 0, [], -1, DateTimeOffset.UtcNow));
     }
 
     /// <summary>The app is another program: a short-lived process plays it, and reports healthy when asked to.</summary>
@@ -40,8 +40,9 @@ public class UpdaterTests : SetupSandbox
         {
             _started.Add(string.Join(' ', args));
             var app = AppProcess.StartUnelevated(Path.Combine(Environment.SystemDirectory, "cmd.exe"), dir, ["/c", "exit", "0"]);
-            if (healthy && args is ["--update-check", var nonce])
-                UpdateRequestStore.WriteHealth(_user, new UpdateHealth(nonce, TestFiles.Version, app!.Id, "check", DateTimeOffset.UtcNow));
+            if (healthy && args is ["--update-check" or "--update-health", var nonce, ..])
+                UpdateRequestStore.WriteHealth(_user, new UpdateHealth(nonce, TestFiles.Version, app!.Id,
+                    args[0] == "--update-check" ? "check" : "ui", DateTimeOffset.UtcNow));
             return app;
         },
     };
@@ -58,7 +59,8 @@ public class UpdaterTests : SetupSandbox
         Assert.Equal("user", File.ReadAllText(Path.Combine(Env.InstallDir, "mine.txt")));
         Assert.Contains("docs\\readme.txt", File.ReadAllLines(Path.Combine(Env.InstallDir, Installer.ManifestName)));
         Assert.False(Directory.Exists(Env.PreviousDir));
-        Assert.Equal(["--update-check nonce-0123456789"], _started);
+        // The start check's window is the restarted app: nothing else is started.
+        Assert.Equal(["--update-check nonce-0123456789", "--update-health nonce-0123456789"], _started);
         Assert.Equal("Committed", Status());
         Assert.Equal(TestFiles.Version, Registry(Registrar.UninstallPath, "DisplayVersion"));
         Assert.Null(Registrar.ReadRecovery(Env));
@@ -75,6 +77,7 @@ public class UpdaterTests : SetupSandbox
 
         Assert.Equal("app 0.9", File.ReadAllText(Env.AppExePath));
         Assert.False(Directory.Exists(Path.Combine(Env.InstallDir, "docs")));
+        Assert.Equal(["--update-check nonce-0123456789", ""], _started); // the old version restarted once
         Assert.True(UpdateStateStore.ReadFailed(_machine).Contains(TestFiles.Version));
         Assert.Equal(nameof(UpdaterOutcome.VersionDiscarded), Status());
         Assert.Equal(installed, Registry(Registrar.UninstallPath, "DisplayVersion"));

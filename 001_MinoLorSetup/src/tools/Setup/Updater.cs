@@ -39,8 +39,8 @@ internal static partial class Updater
             if (req is not null && outcome != UpdaterOutcome.NothingToDo && outcome != UpdaterOutcome.RolledBack)
                 Status(machine, req.Version, req.Sequence, outcome, reason, discard);
         }
-        var restart = req is not null && req.Restart && outcome is UpdaterOutcome.Committed
-            or UpdaterOutcome.Aborted or UpdaterOutcome.RolledBack;
+        // A committed update's app already runs: the start check's window.
+        var restart = req is not null && req.Restart && outcome is UpdaterOutcome.Aborted or UpdaterOutcome.RolledBack;
         if (restart) LaunchApp(env, req!, o);
         return outcome;
     }
@@ -301,7 +301,6 @@ internal static partial class Updater
         }
         reason = "start check failed: " + failed;
         if (!RollBack(env, p, o, failed)) return UpdaterOutcome.Failed;
-        if (req.Restart) LaunchApp(env, req, o);
         return UpdaterOutcome.RolledBack;
     }
 
