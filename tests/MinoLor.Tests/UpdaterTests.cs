@@ -1,3 +1,5 @@
+using System.Security.AccessControl;
+using System.Security.Principal;
 using MinoLor.Setup;
 using MinoLor.Update;
 using Xunit;
@@ -118,6 +120,14 @@ public class UpdaterTests : SetupSandbox
             o with { FetchLatest = _ => throw new UpdateException(UpdateError.Network) }));
         using (UpdateLock.TryAcquire(_machine))
             Assert.Equal(UpdaterOutcome.Busy, Updater.Apply(Env, _user.RequestFile, o));
+
+        // A machine folder that everyone may change is refused, not taken for busy.
+        var machine = new DirectoryInfo(_machine.Root);
+        var acl = machine.GetAccessControl();
+        acl.AddAccessRule(new FileSystemAccessRule(new SecurityIdentifier(WellKnownSidType.WorldSid, null),
+            FileSystemRights.Modify, AccessControlType.Allow));
+        machine.SetAccessControl(acl);
+        Assert.Equal(UpdaterOutcome.Refused, Updater.Apply(Env, _user.RequestFile, o));
         Assert.Equal("app 0.9", File.ReadAllText(Env.AppExePath));
     }
 }
