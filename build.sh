@@ -50,9 +50,8 @@ dotnet publish stubs/MinoLor/MinoLor.csproj -c Release \
     -o "$app_dir"
 
 echo "==> Zipping the app folder into the payload"
-if command -v python3 >/dev/null 2>&1; then
-    # python3's zipfile, deflated ('python3 -m zipfile -c' would store the files uncompressed).
-    (cd "$app_dir" && python3 - "$payload" <<'PY'
+# python3's zipfile, deflated ('python3 -m zipfile -c' would store the files uncompressed).
+(cd "$app_dir" && python3 - "$payload" <<'PY'
 import os
 import sys
 import zipfile
@@ -64,13 +63,7 @@ with zipfile.ZipFile(sys.argv[1], "w", compression=zipfile.ZIP_DEFLATED, compres
             path = os.path.join(folder, name)
             zf.write(path, os.path.relpath(path, ".").replace(os.sep, "/"))
 PY
-    )
-elif command -v zip >/dev/null 2>&1; then
-    (cd "$app_dir" && zip -r -X -q -9 "$payload" .)
-else
-    echo "error: neither python3 nor zip is available to build the payload" >&2
-    exit 1
-fi
+)
 
 echo "==> Publishing the setup $version, sequence $sequence, update url '${url}'"
 dotnet publish 001_MinoLorSetup/MinoLor.Setup.csproj -c Release \

@@ -36,8 +36,7 @@ public static class FolderOps
             if (attributes.HasFlag(FileAttributes.Directory)) Directory.Delete(path);
             else File.Delete(path);
         }
-        catch (Exception e) when (e is FileNotFoundException or DirectoryNotFoundException) { }
-        catch (Exception e) when (e is IOException or UnauthorizedAccessException) { }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException) { } // what stays is reported below
         return !File.Exists(path) && !Directory.Exists(path) && !IsReparsePoint(path);
     }
 

@@ -17,7 +17,7 @@ public sealed record UpdateSettings
     public static Uri? ParseBaseUrl(string? url)
     {
         if (!Uri.TryCreate(url, UriKind.Absolute, out var u) || u.Scheme != Uri.UriSchemeHttps ||
-            u.UserInfo.Length > 0 || u.Query.Length > 0 || u.Fragment.Length > 0 || url!.Contains('#') || url.Contains('?'))
+            u.UserInfo.Length > 0 || url!.Contains('?') || url.Contains('#'))
             return null;
         return u.AbsolutePath.EndsWith('/') ? u : new Uri(u.GetLeftPart(UriPartial.Path) + "/");
     }

@@ -40,16 +40,6 @@ public static class UpdateStateStore
         AtomicFile.WriteAllBytes(path, JsonSerializer.SerializeToUtf8Bytes(value, info), security);
     }
 
-    private static T? Read<T>(string path, JsonTypeInfo<T> info) where T : class
-    {
-        try
-        {
-            var file = new FileInfo(path);
-            return file.Exists && file.Length <= 16 * 1024 * 1024 ? JsonSerializer.Deserialize(File.ReadAllBytes(path), info) : null;
-        }
-        catch (Exception e) when (e is IOException or UnauthorizedAccessException or JsonException or NotSupportedException)
-        {
-            return null;
-        }
-    }
+    // One reader for the update area's files: the one request.json and health.json use.
+    private static T? Read<T>(string path, JsonTypeInfo<T> info) where T : class => UpdateRequestStore.Read(path, info);
 }

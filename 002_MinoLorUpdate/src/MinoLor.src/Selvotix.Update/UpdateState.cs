@@ -77,7 +77,7 @@ public static class UpdateRequestStore
     public static UpdateHealth? ReadHealth(UpdateLocations loc) =>
         Read(loc.HealthFile, RequestJsonContext.Default.UpdateHealth);
 
-    private static T? Read<T>(string path, JsonTypeInfo<T> info) where T : class
+    internal static T? Read<T>(string path, JsonTypeInfo<T> info) where T : class
     {
         try
         {
