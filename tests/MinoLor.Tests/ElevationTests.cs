@@ -14,7 +14,7 @@ public class ElevationTests
         ElevatedRun Starter(string exe, string args, ElevatedRun run) { calls.Add(exe + " " + args); return run; }
 
         Assert.Null(Elevation.RelaunchIfNeeded(install, ["/S"], elevated: true, (e, a) => Starter(e, a, new(ElevatedStart.Exited, 0)), "setup.exe"));
-        Assert.Equal(Elevation.Need.GoOn, Elevation.Decide(Options.Parse(["/recover-update"]), elevated: false));
+        Assert.Equal(Elevation.Need.Relaunch, Elevation.Decide(Options.Parse(["/recover-update"]), elevated: false));
         Assert.Empty(calls);
 
         Assert.Equal(5, Elevation.RelaunchIfNeeded(install, ["/S", "/D=C:\\My Apps"], false,

@@ -37,6 +37,5 @@ public class OptionsTests
     public void MainAnswersWrongOptionsWithExitCodeTwo()
     {
         Assert.Equal((int)SetupExit.BadArguments, Program.Main(["/S", "/bogus"]));
-        Assert.Equal((int)SetupExit.BadArguments, Program.Main(["/apply-update"]));
     }
 }

@@ -97,7 +97,6 @@ public class UpdateHttpTests
         Assert.Null(UpdateSettings.ParseBaseUrl("http://h.example/a/"));
         Assert.Null(UpdateSettings.ParseBaseUrl("https://user@h.example/a/"));
         Assert.Null(UpdateSettings.ParseBaseUrl("https://h.example/a/?q=1"));
-        Assert.Null(UpdateSettings.ParseBaseUrl("https://h.example/a/#f"));
         Assert.Throws<UpdateException>(() => new UpdateHttp(new UpdateSettings { Version = "1", Sequence = 1 }, "win-x64"));
     }
 

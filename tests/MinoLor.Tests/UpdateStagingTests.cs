@@ -71,7 +71,7 @@ public class UpdateStagingTests
     }
 
     [Fact]
-    public void VerifyFolderChecksInventoryHashesAndHostConfig()
+    public void VerifyFolderChecksInventoryAndHashes()
     {
         var loc = new UpdateLocations(TestFiles.NewFolder());
         var files = TestFiles.ReleaseFiles();

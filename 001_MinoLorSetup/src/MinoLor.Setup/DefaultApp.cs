@@ -7,20 +7,9 @@ internal static class DefaultApp
 {
     public static void OpenSettings()
     {
-        try
+        using var _ = Process.Start(new ProcessStartInfo("ms-settings:defaultapps?registeredAppMachine=" + SetupEnvironment.AppName)
         {
-            Open("ms-settings:defaultapps?registeredAppMachine=" + SetupEnvironment.AppName);
-        }
-        catch (System.ComponentModel.Win32Exception)
-        {
-            // Before the Settings app knew registered apps: the Control Panel's Default Programs page.
-            Open(Path.Combine(Environment.SystemDirectory, "control.exe"),
-                "/name Microsoft.DefaultPrograms /page pageDefaultProgram\\pageAdvancedSettings?pszAppName=" + SetupEnvironment.AppName);
-        }
-    }
-
-    private static void Open(string target, string arguments = "")
-    {
-        using var _ = Process.Start(new ProcessStartInfo(target, arguments) { UseShellExecute = true });
+            UseShellExecute = true,
+        });
     }
 }

@@ -21,7 +21,7 @@ public sealed class UpdateLock : IDisposable
     {
         try
         {
-            using var probe = new FileStream(loc.LockFile, FileMode.Open, FileAccess.ReadWrite, FileShare.None);
+            using var probe = new FileStream(loc.LockFile, FileMode.Open, FileAccess.Read, FileShare.None);
             return false;
         }
         catch (Exception e) when (e is FileNotFoundException or DirectoryNotFoundException) { return false; }

@@ -31,9 +31,9 @@ internal static class Elevation
             .IsInRole(System.Security.Principal.WindowsBuiltInRole.Administrator);
     }
 
-    /// <summary>A standard user relaunches elevated; elevated, sandbox test, default-app and updater runs go on.</summary>
+    /// <summary>A standard user relaunches elevated; elevated, sandbox test and default-app runs go on.</summary>
     public static Need Decide(Options o, bool elevated) =>
-        elevated || o.SandboxRoot is not null || o.SetDefault || o.ApplyUpdate || o.RecoverUpdate ? Need.GoOn : Need.Relaunch;
+        elevated || o.SandboxRoot is not null || o.SetDefault ? Need.GoOn : Need.Relaunch;
 
     /// <summary>Null: go on in this process. Else the elevated child's exit code, or
     /// <see cref="SetupExit.ElevationRefused"/> when elevation was declined.</summary>
