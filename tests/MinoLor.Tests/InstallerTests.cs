@@ -53,6 +53,13 @@ public class InstallerTests : SetupSandbox
         Assert.DoesNotContain("settings.ini", File.ReadAllLines(Path.Combine(Env.InstallDir, Installer.ManifestName)));
         Assert.Equal(["install", "install.shell", "MinoLor.Setup.exe", "programs"],
             Directory.GetFileSystemEntries(Base).Select(Path.GetFileName).Order(StringComparer.OrdinalIgnoreCase));
+
+        // A user file that cannot be moved stops the carry-over; the files after it stay in the old folder.
+        Directory.CreateDirectory(Path.Combine(Env.InstallDir, "notes"));
+        File.WriteAllText(Path.Combine(Env.InstallDir, "notes", "mine.txt"), "user");
+        using (File.Open(Path.Combine(Env.InstallDir, "settings.ini"), FileMode.Open, FileAccess.Read, FileShare.None))
+            Installer.Install(Env, AppPayload);
+        Assert.Single(Directory.GetFiles(Base, "mine.txt", SearchOption.AllDirectories));
     }
 
     [Fact]

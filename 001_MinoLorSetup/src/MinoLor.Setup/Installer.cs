@@ -67,9 +67,9 @@ static class Installer
             throw;
         }
 
-        if (replacing && Directory.Exists(old))
-            CarryOverUserFiles(old, dir);
-        TryDeleteDirectory(old);
+        // A carry-over that stopped leaves the old folder: it still holds user files.
+        if (!(replacing && Directory.Exists(old)) || CarryOverUserFiles(old, dir))
+            TryDeleteDirectory(old);
 
         progress?.Invoke(85, "Windows에 등록");
         version = ReadVersion(env.AppExePath);
@@ -294,7 +294,8 @@ static class Installer
 
     /// <summary>Moves the old install's user-made files into the new install,
     /// skipping names it already has. Best effort; stops quietly on the first failure.</summary>
-    internal static void CarryOverUserFiles(string oldDir, string newDir)
+    /// <returns>False when it stopped on a failure.</returns>
+    internal static bool CarryOverUserFiles(string oldDir, string newDir)
     {
         try
         {
@@ -311,8 +312,9 @@ static class Installer
                 Directory.CreateDirectory(Path.GetDirectoryName(target)!);
                 File.Move(file, target);
             }
+            return true;
         }
-        catch (Exception e) when (e is IOException or UnauthorizedAccessException) { }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException) { return false; }
     }
 
     public static void ValidateInstallDir(string dir)
