@@ -66,7 +66,7 @@ PY
 )
 
 echo "==> Publishing the setup $version, sequence $sequence, update url '${url}'"
-dotnet publish 001_MinoLorSetup/MinoLor.Setup.csproj -c Release \
+dotnet publish MinoLor.Setup/MinoLor.Setup.csproj -c Release \
     "-p:Version=$(msbuild_escape "$version")" \
     "-p:MinoLorSequence=$(msbuild_escape "$sequence")" \
     "-p:MinoLorUpdateUrl=$(msbuild_escape "$url")" \

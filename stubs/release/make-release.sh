@@ -9,7 +9,7 @@
 #   <dest-dir>/MinoLor-<version>-win-x64.zip   release.json + every app file + MinoLor.Setup.exe (zip root, sorted, deflated)
 #   <dest-dir>/latest.json                     the manifest naming that zip (size, sha256, unpacked size:
 #                                              every member's size, release.json included)
-# Contracts: 002_MinoLorUpdate/src/MinoLor.Update/LatestManifest.cs (latest.json) and ReleaseManifest.cs (release.json).
+# Contracts: MinoLor.Update/src/MinoLor.Update/LatestManifest.cs (latest.json) and ReleaseManifest.cs (release.json).
 # .pdb files are left out. Run ./build.sh <version> <sequence> <url> first with the same version and sequence:
 # the updater checks that MinoLor.dll carries them.
 set -euo pipefail
