@@ -1,3 +1,100 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Text.RegularExpressions;
+
 namespace MinoLor.Update;
 
-public sealed record ArchiveEntry(string Rid, string Archive, string Sha256, long Size, long UnpackedSize);
+/// <summary>Контракт <c>latest.json</c> (UPDATE-DESIGN §4): последняя версия и её архивы по архитектурам.</summary>
+public sealed partial record LatestManifest
+{
+    public const int MaxBytes = 64 * 1024;
+    public const int SchemaVersion = 1;
+    public const string Product = "MinoLor";
+    public const long MaxArchiveSize = 1L << 30;
+    public const long MaxUnpackedSize = 2L << 30;
+    public const int MaxNotesLength = 1000;
+
+    /// <summary>Версии обнователя, которые обязаны понимать этот протокол.</summary>
+    public static readonly IReadOnlySet<long> KnownUpdaterProtocols = new HashSet<long> { 1 };
+
+    public required string Version { get; init; }
+    public required long Sequence { get; init; }
+    public required long UpdaterProtocol { get; init; }
+    public string Notes { get; init; } = "";
+    public required IReadOnlyDictionary<string, ArchiveEntry> Architectures { get; init; }
+
+    public ArchiveEntry? For(string rid) => Architectures.GetValueOrDefault(rid);
+
+    // Папки файлового слоя, которыми имя версии не может быть даже теоретически.
+    private static readonly HashSet<string> ReservedFolderNames = new(StringComparer.OrdinalIgnoreCase)
+    {
+        "download", "updater", "ready.json", "failed.json", "check.json", "pending.json", "health.json",
+        "request.json", "update.lock", "updater.log", "recover.attempt",
+    };
+
+    /// <summary>
+    /// Точный синтаксис версии (<c>^[A-Za-z0-9][A-Za-z0-9._-]{0,63}$</c>) плюс переносимость полной NTFS-проверкой:
+    /// имя окажется folderом <c>versions\{version}\</c>, и <c>CON</c>/<c>AUX</c>/<c>NUL</c>/хвостовая
+    /// точка/trailing space страхуют ту же компоненту пути, что проверяют архивные записи, — контракт §11.4
+    /// один (P3-4: было бы переносимое имя, которое обновление сначала накачает, а потом упрётся в NTFS).
+    /// </summary>
+    [GeneratedRegex(@"^[A-Za-z0-9][A-Za-z0-9._-]{0,63}$", RegexOptions.CultureInvariant)]
+    internal static partial Regex VersionPattern();
+
+    /// <summary>RID обязан быть win-arm64/win-x64/win-x86 (и любой другой <c>win-*</c>, но без произвольного текста).</summary>
+    [GeneratedRegex(@"^win-[a-z0-9]{1,16}$", RegexOptions.CultureInvariant)]
+    internal static partial Regex RidPattern();
+
+    public static bool IsValidVersion(string version) =>
+        VersionPattern().IsMatch(version) && ReleasePath.IsValidSegment(version) &&
+        !ReservedFolderNames.Contains(version) &&
+        !version.Contains(".staging-", StringComparison.OrdinalIgnoreCase) &&
+        !version.Contains(".tmp-", StringComparison.OrdinalIgnoreCase);
+    public static string ArchiveName(string version, string rid) => $"MinoLor-{version}-{rid}.zip";
+
+    public static LatestManifest Parse(ReadOnlyMemory<byte> utf8)
+    {
+        using var document = StrictJson.Parse(utf8, MaxBytes);
+        var root = document.RootElement;
+        if (StrictJson.Integer(root, "schemaVersion", 0, long.MaxValue) != SchemaVersion)
+            throw new UpdateException(UpdateError.ManifestUnsupportedSchema);
+        if (StrictJson.String(root, "product", 64) != Product)
+            throw new UpdateException(UpdateError.ManifestProductMismatch);
+        var version = StrictJson.String(root, "version", 64);
+        if (!IsValidVersion(version)) throw StrictJson.Invalid("version", "pattern");
+        var sequence = StrictJson.Integer(root, "sequence", 1, long.MaxValue);
+        var protocol = StrictJson.Integer(root, "updaterProtocol", 0, long.MaxValue);
+        if (!KnownUpdaterProtocols.Contains(protocol))
+            throw new UpdateException(UpdateError.ManifestUnsupportedUpdater, protocol.ToString());
+
+        var notes = "";
+        if (root.TryGetProperty("notes", out _))
+        {
+            notes = StrictJson.String(root, "notes", MaxNotesLength);
+            if (notes.Any(c => char.IsControl(c) && c is not ('\n' or '\r' or '\t')))
+                throw StrictJson.Invalid("notes", "control character");
+        }
+
+        var architectures = StrictJson.Required(root, "architectures");
+        if (architectures.ValueKind != System.Text.Json.JsonValueKind.Object) throw StrictJson.Invalid("architectures", "not an object");
+        var map = new Dictionary<string, ArchiveEntry>(StringComparer.Ordinal);
+        foreach (var property in architectures.EnumerateObject())
+        {
+            var rid = property.Name;
+            if (!RidPattern().IsMatch(rid)) throw StrictJson.Invalid("architectures", "rid " + rid);
+            var entry = property.Value;
+            if (entry.ValueKind != System.Text.Json.JsonValueKind.Object) throw StrictJson.Invalid(rid, "not an object");
+            var archive = StrictJson.String(entry, "archive", 200);
+            if (archive != ArchiveName(version, rid)) throw new UpdateException(UpdateError.ManifestArchiveName, archive);
+            map.Add(rid, new ArchiveEntry(rid, archive, StrictJson.Sha256(entry, "sha256"),
+                StrictJson.Integer(entry, "size", 1, MaxArchiveSize),
+                StrictJson.Integer(entry, "unpackedSize", 1, MaxUnpackedSize)));
+        }
+        if (map.Count == 0) throw StrictJson.Invalid("architectures", "empty");
+        return new LatestManifest
+        {
+            Version = version, Sequence = sequence, UpdaterProtocol = protocol, Notes = notes, Architectures = map,
+        };
+    }
+}

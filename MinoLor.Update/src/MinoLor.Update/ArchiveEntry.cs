@@ -1,0 +1,3 @@
+namespace MinoLor.Update;
+
+public sealed record ArchiveEntry(string Rid, string Archive, string Sha256, long Size, long UnpackedSize);
