@@ -290,17 +290,17 @@ static class Program
         UpdateLocations? user = null;
         if (o.UpdateRequest is { } request)
         {
-            var dir = Path.GetFullPath(request);
-            if (!Path.GetFileName(dir).Equals("request.json", StringComparison.OrdinalIgnoreCase))
+            var path = Path.GetFullPath(request);
+            if (!Path.GetFileName(path).Equals("request.json", StringComparison.OrdinalIgnoreCase))
                 return (int)SetupExit.UpdateRefused;
-            user = new UpdateLocations(Path.GetDirectoryName(dir)!);
+            user = new UpdateLocations(Path.GetDirectoryName(path)!);
         }
 
         var onSlot = IsUnder(selfExe, machine.Root);
         var recovery = new List<string>
             { onSlot ? selfExe : Path.Combine(machine.UpdaterDir, "MinoLor.Setup.exe"), "/recover-update", "--no-launch" };
         if (o.SandboxRoot is { } sandbox) { recovery.Add("--sandbox-root"); recovery.Add(sandbox); }
-        var uri = o.UpdateRequest is { } requested ? UpdateRequestStore.ReadRequest(requested) : null;
+        var updateRequest = o.UpdateRequest is { } requested ? UpdateRequestStore.ReadRequest(requested) : null;
         var settings = UpdateSettings.FromAssembly(typeof(Program).Assembly);
         var updater = new UpdaterOptions
         {
@@ -318,7 +318,7 @@ static class Program
             },
 
             // 요청에 Restart가 있을 때만 진행 창을 띄운다
-            ShowProgress = uri?.Restart ?? false,
+            ShowProgress = updateRequest?.Restart ?? false,
         };
 
         if (onSlot) Updater.DeleteOldUpdaterCopies(machine, Path.GetDirectoryName(selfExe));
@@ -522,8 +522,8 @@ static class Program
         // 결과를 써 두고 원본이 읽게 한다
         if (o.Stage2)
         {
-            if (o.UninstallId is { } resOwned)
-                UninstallHandoff.WriteResult(ExePath, resOwned, code);
+            if (o.UninstallId is { } uninstallId)
+                UninstallHandoff.WriteResult(ExePath, uninstallId, code);
             if (code == (int)SetupExit.Ok)
                 ScheduleSelfCleanup(env);
         }
@@ -586,17 +586,17 @@ static class Program
         psi.ArgumentList.Add("--parent-pid=" + Environment.ProcessId);
         if (o.Silent) psi.ArgumentList.Add("/S");
         if (purge) psi.ArgumentList.Add("/PURGE");
-        if (o.UninstallId is { } resTagged) psi.ArgumentList.Add("--uninstall-id=" + resTagged);
-        if (o.SandboxRoot is { } sandboxResolved)
+        if (o.UninstallId is { } uninstallId) psi.ArgumentList.Add("--uninstall-id=" + uninstallId);
+        if (o.SandboxRoot is { } sandbox)
         {
             // 격리 경로는 절대 경로로 보낸다 — 복사본의 작업 폴더는 시스템 폴더라 상대 경로는 같은 곳이 아니다
             psi.ArgumentList.Add("--sandbox-root");
-            psi.ArgumentList.Add(Path.GetFullPath(sandboxResolved));
+            psi.ArgumentList.Add(Path.GetFullPath(sandbox));
         }
         if (o.InstallDir != null) psi.ArgumentList.Add("/D=" + env.InstallDir);
 
-        var handle = StartProcess(psi);
-        if (o.UninstallId is not null) UninstallHandoff.WritePid(temp, handle);
+        var pid = StartProcess(psi);
+        if (o.UninstallId is not null) UninstallHandoff.WritePid(temp, pid);
     }
 
     private static int Report(Options? o, SetupExit code, string message)

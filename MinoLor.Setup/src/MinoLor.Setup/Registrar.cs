@@ -36,13 +36,13 @@ internal static class Registrar
         var open = $"\"{exe}\" \"%1\"";
 
         // ProgID: 문서 열기
-        var pid = $@"{ClassesPath}\{SetupEnvironment.ProgId}";
-        Set(root, pid, "", "PDF 문서 (MinoLor)");
-        Set(root, pid, "FriendlyTypeName", "MinoLor PDF 문서");
-        Set(root, pid + @"\DefaultIcon", "", icon);
-        Set(root, pid + @"\shell", "", "open");
-        Set(root, pid + @"\shell\open", "", "열기");
-        Set(root, pid + @"\shell\open\command", "", open);
+        var progId = $@"{ClassesPath}\{SetupEnvironment.ProgId}";
+        Set(root, progId, "", "PDF 문서 (MinoLor)");
+        Set(root, progId, "FriendlyTypeName", "MinoLor PDF 문서");
+        Set(root, progId + @"\DefaultIcon", "", icon);
+        Set(root, progId + @"\shell", "", "open");
+        Set(root, progId + @"\shell\open", "", "열기");
+        Set(root, progId + @"\shell\open\command", "", open);
 
         // .pdf 에 대한 제안 등록(덮어쓰기 아님) — "현재" 기본을 빼앗지 않는다.
         using (var owp = root.CreateSubKey($@"{ClassesPath}\.pdf\OpenWithProgids", true))
@@ -51,13 +51,13 @@ internal static class Registrar
         }
 
         // 오피스 문서: PDF로 변환해서 여는 ProgID를 제안으로 등록한다.
-        var off = $@"{ClassesPath}\{OfficeProgId}";
-        Set(root, off, "", "오피스 문서 (MinoLor에서 PDF로 변환)");
-        Set(root, off, "FriendlyTypeName", "MinoLor 오피스 문서 변환");
-        Set(root, off + @"\DefaultIcon", "", icon);
-        Set(root, off + @"\shell", "", "open");
-        Set(root, off + @"\shell\open", "", "MinoLor로 열기(PDF로 변환)");
-        Set(root, off + @"\shell\open\command", "", open);
+        var office = $@"{ClassesPath}\{OfficeProgId}";
+        Set(root, office, "", "오피스 문서 (MinoLor에서 PDF로 변환)");
+        Set(root, office, "FriendlyTypeName", "MinoLor 오피스 문서 변환");
+        Set(root, office + @"\DefaultIcon", "", icon);
+        Set(root, office + @"\shell", "", "open");
+        Set(root, office + @"\shell\open", "", "MinoLor로 열기(PDF로 변환)");
+        Set(root, office + @"\shell\open\command", "", open);
         foreach (var ext in OfficeExtensions)
         {
             using var owp = root.CreateSubKey($@"{ClassesPath}\{ext}\OpenWithProgids", true);
@@ -89,14 +89,14 @@ internal static class Registrar
         }
 
         // 프로그램 제거 항목.
-        var unin = env.SetupCopyPath;
+        var uninstaller = env.SetupCopyPath;
         Set(root, UninstallPath, "DisplayName", SetupEnvironment.AppName);
         Set(root, UninstallPath, "DisplayVersion", version);
         Set(root, UninstallPath, "Publisher", SetupEnvironment.Publisher);
         Set(root, UninstallPath, "InstallLocation", env.InstallDir);
         Set(root, UninstallPath, "DisplayIcon", exe);
-        Set(root, UninstallPath, "UninstallString", $"\"{unin}\" /uninstall");
-        Set(root, UninstallPath, "QuietUninstallString", $"\"{unin}\" /uninstall /S");
+        Set(root, UninstallPath, "UninstallString", $"\"{uninstaller}\" /uninstall");
+        Set(root, UninstallPath, "QuietUninstallString", $"\"{uninstaller}\" /uninstall /S");
         Set(root, UninstallPath, "EstimatedSize", (int)Math.Min(estimatedSizeKb, int.MaxValue), RegistryValueKind.DWord);
         Set(root, UninstallPath, "NoModify", 1, RegistryValueKind.DWord);
         Set(root, UninstallPath, "NoRepair", 1, RegistryValueKind.DWord);

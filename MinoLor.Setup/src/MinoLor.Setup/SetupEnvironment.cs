@@ -82,9 +82,9 @@ internal sealed class SetupEnvironment
     {
         baseDir = Path.GetFullPath(baseDir);
         id ??= Convert.ToHexString(SHA1.HashData(Encoding.UTF8.GetBytes(baseDir.ToLowerInvariant())));
-        var uiRegistryPath = $@"{SandboxRegistryParent}\{id}";
+        var registryPath = $@"{SandboxRegistryParent}\{id}";
         var rootHive = OpenUserRoot();
-        var root = rootHive.CreateSubKey(uiRegistryPath);
+        var root = rootHive.CreateSubKey(registryPath);
         root.CreateSubKey(@"Software")?.Dispose();
         var env = new SetupEnvironment
         {
@@ -95,7 +95,7 @@ internal sealed class SetupEnvironment
             SettingsDir = Path.Combine(baseDir, "settings"),
             SetupExePath = setupExePath ?? Environment.ProcessPath ?? "",
             IsSandbox = true,
-            SandboxRegistryPath = uiRegistryPath,
+            SandboxRegistryPath = registryPath,
             _sandboxHive = rootHive,
             TrustedWriters = [.. MachineDir.AdminWriters, WindowsIdentity.GetCurrent().User!],
             MachineGrantees = [.. MachineDir.AdminWriters, WindowsIdentity.GetCurrent().User!],

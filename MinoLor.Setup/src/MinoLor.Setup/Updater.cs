@@ -25,10 +25,10 @@ internal static partial class Updater
         var machine = o.Machine;
         UpdateRequest? req;
         UpdaterOutcome outcome;
-        using (var _ = OpenMachine(env, o, out var untrusted))
+        using (var machineLock = OpenMachine(env, o, out var untrusted))
         {
             if (untrusted) return UpdaterOutcome.Refused;
-            if (_ is null) return UpdaterOutcome.Busy;
+            if (machineLock is null) return UpdaterOutcome.Busy;
             if (File.Exists(machine.PendingFile))
                 // A previous apply was interrupted; finish or undo it before starting another.
                 return RecoverLocked(env, o);
@@ -52,10 +52,10 @@ internal static partial class Updater
     {
         UpdateRequest? req;
         UpdaterOutcome outcome;
-        using (var _ = OpenMachine(env, o, out var untrusted))
+        using (var machineLock = OpenMachine(env, o, out var untrusted))
         {
             if (untrusted) return UpdaterOutcome.Refused;
-            if (_ is null) return UpdaterOutcome.Busy;
+            if (machineLock is null) return UpdaterOutcome.Busy;
             req = UpdateRequestStore.ReadRequest(o.Machine.RequestFile);
             WaitForApp(0, InstallPath(env), o.RecoveryWait);
             outcome = RecoverLocked(env, o);

@@ -121,15 +121,15 @@ public static class ReleaseVerifier
     /// Binds the main assembly's build identity to release.json's version and sequence.
     internal static void VerifyBuildIdentity(string folder, ReleaseManifest release)
     {
-        (string? sem, long? lower) = ReadBuildIdentity(FullPath(folder, "MinoLor.dll"));
-        if (sem != release.Version || lower != release.Sequence)
+        (string? version, long? sequence) = ReadBuildIdentity(FullPath(folder, "MinoLor.dll"));
+        if (version != release.Version || sequence != release.Sequence)
             throw new UpdateException(UpdateError.ReleaseFileMismatch,
-                $"MinoLor.dll {sem ?? "?"}/{lower?.ToString() ?? "?"} ≠ release.json {release.Version}/{release.Sequence}");
+                $"MinoLor.dll {version ?? "?"}/{sequence?.ToString() ?? "?"} ≠ release.json {release.Version}/{release.Sequence}");
     }
 
     /// Reads the informational version (without +commit) and the SelvotixReleaseSequence
     /// metadata from the assembly's metadata; duplicates or unreadable images yield (null, null).
-    internal static (string? Semantic, long? Lower) ReadBuildIdentity(string path)
+    internal static (string? Version, long? Sequence) ReadBuildIdentity(string path)
     {
         try
         {
@@ -137,8 +137,8 @@ public static class ReleaseVerifier
             using System.Reflection.PortableExecutable.PEReader pe = new(fs);
             if (!pe.HasMetadata) return (null, null);
             System.Reflection.Metadata.MetadataReader reader = pe.GetMetadataReader();
-            string? sem = null;
-            long? lower = null;
+            string? version = null;
+            long? sequence = null;
             foreach (System.Reflection.Metadata.CustomAttributeHandle h
                      in reader.GetAssemblyDefinition().GetCustomAttributes())
             {
@@ -157,20 +157,20 @@ public static class ReleaseVerifier
                 if (attr == "AssemblyInformationalVersionAttribute")
                 {
                     string? info = br.ReadSerializedString();
-                    if (sem is not null) return (null, null); // never first-wins
+                    if (version is not null) return (null, null); // never first-wins
                     int plus = info is null ? -1 : info.IndexOf('+');
-                    sem = plus >= 0 ? info![..plus] : info; // strip +commit
+                    version = plus >= 0 ? info![..plus] : info; // strip +commit
                 }
                 else if (attr == "AssemblyMetadataAttribute"
                          && br.ReadSerializedString() == "SelvotixReleaseSequence")
                 {
-                    if (lower is not null) return (null, null);
-                    lower = long.TryParse(br.ReadSerializedString(),
+                    if (sequence is not null) return (null, null);
+                    sequence = long.TryParse(br.ReadSerializedString(),
                         System.Globalization.NumberStyles.None,
                         System.Globalization.CultureInfo.InvariantCulture, out long v) ? v : -1;
                 }
             }
-            return (sem, lower);
+            return (version, sequence);
         }
         catch (Exception ex) when (ex is BadImageFormatException or InvalidOperationException or IOException)
         {

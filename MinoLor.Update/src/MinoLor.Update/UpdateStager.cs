@@ -232,19 +232,19 @@ public static class UpdateStager
     private static ReadyRelease Commit(UpdateLocations loc, LatestManifest latest, ArchiveEntry entry,
         string staging, byte[] releaseBytes, FileStream archive, string archivePath, bool keepArchive)
     {
-        var new_ = loc.Ready(latest.Version);
+        var folder = loc.Ready(latest.Version);
         var previous = UpdateStateStore.ReadReady(loc);
 
-        if (Directory.Exists(new_) && !FolderOps.TryDeleteTree(new_))
-            throw new UpdateException(UpdateError.Io, "cannot replace " + new_);
-        Directory.Move(staging, new_);
+        if (Directory.Exists(folder) && !FolderOps.TryDeleteTree(folder))
+            throw new UpdateException(UpdateError.Io, "cannot replace " + folder);
+        Directory.Move(staging, folder);
 
-        var ready = new ReadyRelease(latest.Version, latest.Sequence, entry.Rid, new_, entry.Sha256,
+        var ready = new ReadyRelease(latest.Version, latest.Sequence, entry.Rid, folder, entry.Sha256,
             Convert.ToHexStringLower(SHA256.HashData(releaseBytes)), DateTimeOffset.UtcNow);
         UpdateStateStore.WriteReady(loc, ready);
-        // Retire a DIFFERENT version only: code-level rollback republishes the SAME version (staging == new_), whose tree the
+        // Retire a DIFFERENT version only: code-level rollback republishes the SAME version (staging == folder), whose tree the
         // delete would destroy while ready.json still points at it.
-        if (previous != null && !string.Equals(Path.GetFullPath(previous.Folder), new_, StringComparison.OrdinalIgnoreCase) &&
+        if (previous != null && !string.Equals(Path.GetFullPath(previous.Folder), folder, StringComparison.OrdinalIgnoreCase) &&
             IsInside(loc.Root, previous.Folder))
             FolderOps.TryDeleteTree(previous.Folder);
 
