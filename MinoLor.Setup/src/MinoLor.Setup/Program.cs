@@ -112,7 +112,7 @@ static class Program
         }
 
         var code = Elevation.RelaunchIfNeeded(o, args, elevated, ElevatedStarter, ExePath).GetValueOrDefault();
-        if (code != 0) return code;
+        if (code != (int)SetupExit.Ok) return code;
 
         // 관리자 단계가 실패하지 않았을 때만 해당 사용자의 업데이트 상태를 비운다
         try
@@ -145,7 +145,7 @@ static class Program
                                       !a.StartsWith("--uninstall-id=", StringComparison.OrdinalIgnoreCase)));
 
         var code = Elevation.RelaunchIfNeeded(o, argv.ToArray(), elevated, ElevatedStarter, target).GetValueOrDefault();
-        if (code != 0) return code;
+        if (code != (int)SetupExit.Ok) return code;
 
         var dir = Path.GetDirectoryName(Path.GetFullPath(target));
         if (dir is not null)
@@ -156,7 +156,7 @@ static class Program
                 if (!o.Silent) SetupForm.Error("제거가 끝났는지 확인하지 못해 사용자 설정 폴더를 그대로 두었습니다.");
                 return (int)SetupExit.Failed;
             }
-            if (result is not null and not 0) return result.Value;
+            if (result is not null and not (int)SetupExit.Ok) return result.Value;
         }
 
         try
@@ -390,7 +390,7 @@ static class Program
             if (!a.StartsWith("--parent-pid=", StringComparison.OrdinalIgnoreCase))
                 psi.ArgumentList.Add(a);
         using var child = Process.Start(psi);
-        return 0;
+        return (int)SetupExit.Ok;
     }
 
     internal static string Quote(string s) => s.Length > 0 && !s.Contains(' ') && !s.Contains('"') ? s : "\"" + s.Replace("\"", "") + "\"";

@@ -384,7 +384,7 @@ internal sealed class SetupForm : Form
         }
         catch (Exception e)
         {
-            _exitCode = e is SetupException se ? (int)se.Code : 1;
+            _exitCode = e is SetupException se ? (int)se.Code : (int)SetupExit.Failed;
             MessageBox.Show(this, "설치하지 못했습니다.\r\n" + SetupError.Describe(e), Text, MessageBoxButtons.OK, MessageBoxIcon.Error);
             Go(1); // 경로를 고쳐 다시 시도할 수 있게 설치 위치 쪽으로 돌아온다
         }
@@ -445,7 +445,7 @@ internal sealed class SetupForm : Form
         EnsureUi();
         using SetupForm form = new(env, payload);
         Application.Run(form);
-        return form._done ? 0 : form._exitCode is not 0 and var r ? r : 1;
+        return form._done ? (int)SetupExit.Ok : form._exitCode is not (int)SetupExit.Ok and var r ? r : (int)SetupExit.Failed;
     }
 
     /// <summary>제거를 확인한다. <paramref name="offerPurge"/>가 참일 때만 설정 삭제 여부를 한 번 더 묻는다.</summary>

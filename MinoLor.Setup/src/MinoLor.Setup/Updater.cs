@@ -92,7 +92,7 @@ internal static partial class Updater
         discard = false;
 
         // ---- The request must match this install and the ready release ------------------------
-        if (user is null || req is null || req.SchemaVersion != 1 || req.Version is null || !LatestManifest.IsValidVersion(req.Version))
+        if (user is null || req is null || req.SchemaVersion != UpdateRequest.CurrentSchema || req.Version is null || !LatestManifest.IsValidVersion(req.Version))
         {
             reason = "request";
             return UpdaterOutcome.Refused;

@@ -49,11 +49,11 @@ public sealed class UpdateHttp : IDisposable
         {
             using var response = await OpenAsync("latest.json", total.Token).ConfigureAwait(false);
             var declared = response.Content.Headers.ContentLength;
-            if (declared is > 65536)
+            if (declared is > LatestManifest.MaxBytes)
                 throw new UpdateException(UpdateError.ResponseTooLarge, $"Content-Length {declared}");
 
             using var buffer = new MemoryStream();
-            await CopyLimitedAsync(response, buffer, 65536, null, total.Token).ConfigureAwait(false);
+            await CopyLimitedAsync(response, buffer, LatestManifest.MaxBytes, null, total.Token).ConfigureAwait(false);
             return LatestManifest.Parse(buffer.GetBuffer().AsMemory(0, (int)buffer.Length));
         }
         catch (OperationCanceledException) when (!cancel.IsCancellationRequested)

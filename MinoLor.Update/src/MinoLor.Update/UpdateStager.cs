@@ -147,7 +147,7 @@ public static class UpdateStager
         if (!files.Remove("release.json", out var releaseEntry))
             throw new UpdateException(UpdateError.ReleaseMissing);
 
-        if (releaseEntry.Length > 16 * 1024 * 1024) // files list is bounded by decision 16
+        if (releaseEntry.Length > ReleaseManifest.MaxBytes) // files list is bounded by decision 16
             throw new UpdateException(UpdateError.ManifestTooLarge, "release.json");
 
         var embedded = ReadEntry(releaseEntry, releaseEntry.Length, out _);
