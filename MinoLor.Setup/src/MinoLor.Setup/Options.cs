@@ -43,7 +43,7 @@ internal sealed class Options
             {
                 var rest = string.Join(' ', new[] { a[3..] }.Concat(args.Skip(i + 1)));
                 o.InstallDir = rest.Trim().Trim('"');
-                if (o.InstallDir!.Length == 0) throw new ArgumentException("/D= 경로가 비어 있습니다.");
+                if (o.InstallDir.Length == 0) throw new ArgumentException("/D= 경로가 비어 있습니다.");
                 break;
             }
             switch (a.ToLowerInvariant())
@@ -53,7 +53,7 @@ internal sealed class Options
                 case "/set-default": o.SetDefault = true; break;
                 case "/purge": o.Purge = true; break;
                 case "--stage2": o.Stage2 = true; break;
-                case Options.ConfirmedFlag: o.Confirmed = true; break;
+                case ConfirmedFlag: o.Confirmed = true; break;
                 case "--sandbox-root": o.SandboxRoot = Next(args, ref i); break;
                 case "--payload": o.PayloadPath = Next(args, ref i); break;
                 case "/apply-update": o.ApplyUpdate = true; break;

@@ -47,7 +47,7 @@ internal static class Registrar
         // .pdf 에 대한 제안 등록(덮어쓰기 아님) — "현재" 기본을 빼앗지 않는다.
         using (var owp = root.CreateSubKey($@"{ClassesPath}\.pdf\OpenWithProgids", true))
         {
-            owp!.SetValue(SetupEnvironment.ProgId, Array.Empty<byte>(), RegistryValueKind.None);
+            owp.SetValue(SetupEnvironment.ProgId, Array.Empty<byte>(), RegistryValueKind.None);
         }
 
         // 오피스 문서: PDF로 변환해서 여는 ProgID를 제안으로 등록한다.
@@ -61,7 +61,7 @@ internal static class Registrar
         foreach (var ext in OfficeExtensions)
         {
             using var owp = root.CreateSubKey($@"{ClassesPath}\{ext}\OpenWithProgids", true);
-            owp!.SetValue(OfficeProgId, Array.Empty<byte>(), RegistryValueKind.None);
+            owp.SetValue(OfficeProgId, Array.Empty<byte>(), RegistryValueKind.None);
         }
 
         // Applications: 연결 프로그램 목록에 올린다.

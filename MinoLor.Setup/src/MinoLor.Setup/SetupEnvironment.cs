@@ -85,7 +85,7 @@ internal sealed class SetupEnvironment
         var registryPath = $@"{SandboxRegistryParent}\{id}";
         var rootHive = OpenUserRoot();
         var root = rootHive.CreateSubKey(registryPath);
-        root.CreateSubKey(@"Software")?.Dispose();
+        root.CreateSubKey(@"Software").Dispose();
         var env = new SetupEnvironment
         {
             Root = root,

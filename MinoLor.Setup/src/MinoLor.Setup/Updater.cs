@@ -395,7 +395,7 @@ internal static partial class Updater
         var files = req.Files ?? Array.Empty<UpdateRequestFile>();
         var active = req.ActiveIndex >= 0 && req.ActiveIndex < files.Count ? files[req.ActiveIndex] : null;
         var valid = files.Where(f => f is not null && !string.IsNullOrWhiteSpace(f.Path)
-                                     && Path.IsPathFullyQualified(f.Path!) && File.Exists(f.Path))
+                                     && Path.IsPathFullyQualified(f.Path) && File.Exists(f.Path))
                          .OrderBy(f => ReferenceEquals(f, active) ? 1 : 0).ToList();
         if (valid.Count == 0) yield break;
         if (valid[^1] is { } last && ReferenceEquals(last, active) && last.Page > 1)
@@ -403,7 +403,7 @@ internal static partial class Updater
             yield return "--page";
             yield return last.Page.ToString(System.Globalization.CultureInfo.InvariantCulture);
         }
-        foreach (var file in valid) yield return file.Path!;
+        foreach (var file in valid) yield return file.Path;
     }
 
     // ---- Commit and rollback ------------------------------------------------------------------

@@ -136,23 +136,23 @@ public static class ReleaseVerifier
             using FileStream fs = new(path, FileMode.Open, FileAccess.Read, FileShare.Read);
             using System.Reflection.PortableExecutable.PEReader pe = new(fs);
             if (!pe.HasMetadata) return (null, null);
-            System.Reflection.Metadata.MetadataReader reader = pe.GetMetadataReader();
+            MetadataReader reader = pe.GetMetadataReader();
             string? version = null;
             long? sequence = null;
-            foreach (System.Reflection.Metadata.CustomAttributeHandle h
+            foreach (CustomAttributeHandle h
                      in reader.GetAssemblyDefinition().GetCustomAttributes())
             {
-                System.Reflection.Metadata.CustomAttribute ca = reader.GetCustomAttribute(h);
-                if (ca.Constructor.Kind != System.Reflection.Metadata.HandleKind.MemberReference)
+                CustomAttribute ca = reader.GetCustomAttribute(h);
+                if (ca.Constructor.Kind != HandleKind.MemberReference)
                     continue;
-                System.Reflection.Metadata.MemberReference ctor = reader.GetMemberReference(
-                    (System.Reflection.Metadata.MemberReferenceHandle)ca.Constructor);
-                if (ctor.Parent.Kind != System.Reflection.Metadata.HandleKind.TypeReference) continue;
-                System.Reflection.Metadata.TypeReference type = reader.GetTypeReference(
-                    (System.Reflection.Metadata.TypeReferenceHandle)ctor.Parent);
+                MemberReference ctor = reader.GetMemberReference(
+                    (MemberReferenceHandle)ca.Constructor);
+                if (ctor.Parent.Kind != HandleKind.TypeReference) continue;
+                TypeReference type = reader.GetTypeReference(
+                    (TypeReferenceHandle)ctor.Parent);
                 if (reader.GetString(type.Namespace) != "System.Reflection") continue;
                 string attr = reader.GetString(type.Name);
-                System.Reflection.Metadata.BlobReader br = reader.GetBlobReader(ca.Value);
+                BlobReader br = reader.GetBlobReader(ca.Value);
                 if (br.ReadUInt16() != 1) continue; // custom attribute blob prolog
                 if (attr == "AssemblyInformationalVersionAttribute")
                 {

@@ -22,12 +22,8 @@ public static class UpdateReconciler
     {
         try
         {
-            if (machine != null)
-            {
-                var machinePending = File.Exists(machine.PendingFile) || UpdateLock.IsHeld(machine);
-                if (machinePending)
-                    return false;
-            }
+            if (machine != null && (File.Exists(machine.PendingFile) || UpdateLock.IsHeld(machine)))
+                return false;
             if (!Directory.Exists(user.Root))
                 return false;
             if (FolderOps.IsReparsePoint(user.Root))
