@@ -5,7 +5,7 @@ using System.Text.RegularExpressions;
 
 namespace MinoLor.Update;
 
-/// <summary>Контракт <c>latest.json</c> (UPDATE-DESIGN §4): последняя версия и её архивы по архитектурам.</summary>
+/// <summary>The <c>latest.json</c> contract: the latest version and its archives per architecture.</summary>
 public sealed partial record LatestManifest
 {
     public const int MaxBytes = 64 * 1024;
@@ -15,7 +15,7 @@ public sealed partial record LatestManifest
     public const long MaxUnpackedSize = 2L << 30;
     public const int MaxNotesLength = 1000;
 
-    /// <summary>Версии обнователя, которые обязаны понимать этот протокол.</summary>
+    /// <summary>Updater protocol versions that this build understands.</summary>
     public static readonly IReadOnlySet<long> KnownUpdaterProtocols = new HashSet<long> { 1 };
 
     public required string Version { get; init; }
@@ -26,7 +26,7 @@ public sealed partial record LatestManifest
 
     public ArchiveEntry? For(string rid) => Architectures.GetValueOrDefault(rid);
 
-    // Папки файлового слоя, которыми имя версии не может быть даже теоретически.
+    // Names of the update area's own files and folders, which a version name can never be.
     private static readonly HashSet<string> ReservedFolderNames = new(StringComparer.OrdinalIgnoreCase)
     {
         "download", "updater", "ready.json", "failed.json", "check.json", "pending.json", "health.json",
@@ -34,15 +34,15 @@ public sealed partial record LatestManifest
     };
 
     /// <summary>
-    /// Точный синтаксис версии (<c>^[A-Za-z0-9][A-Za-z0-9._-]{0,63}$</c>) плюс переносимость полной NTFS-проверкой:
-    /// имя окажется folderом <c>versions\{version}\</c>, и <c>CON</c>/<c>AUX</c>/<c>NUL</c>/хвостовая
-    /// точка/trailing space страхуют ту же компоненту пути, что проверяют архивные записи, — контракт §11.4
-    /// один (P3-4: было бы переносимое имя, которое обновление сначала накачает, а потом упрётся в NTFS).
+    /// Exact version syntax (<c>^[A-Za-z0-9][A-Za-z0-9._-]{0,63}$</c>) plus the full NTFS portability check:
+    /// the name becomes the folder <c>versions\{version}\</c>, so <c>CON</c>/<c>AUX</c>/<c>NUL</c>/a trailing
+    /// dot or space are refused for the same path component that archive entries check — one contract
+    /// (otherwise a name would pass that the update first downloads and then cannot create on NTFS).
     /// </summary>
     [GeneratedRegex(@"^[A-Za-z0-9][A-Za-z0-9._-]{0,63}$", RegexOptions.CultureInvariant)]
     internal static partial Regex VersionPattern();
 
-    /// <summary>RID обязан быть win-arm64/win-x64/win-x86 (и любой другой <c>win-*</c>, но без произвольного текста).</summary>
+    /// <summary>The RID must be win-arm64/win-x64/win-x86 (or any other <c>win-*</c>, but no free text).</summary>
     [GeneratedRegex(@"^win-[a-z0-9]{1,16}$", RegexOptions.CultureInvariant)]
     internal static partial Regex RidPattern();
 

@@ -4,10 +4,10 @@ using System.Linq;
 
 namespace MinoLor.Update;
 
-/// <summary>Файл инсталляции из <c>release.json</c>.</summary>
+/// <summary>An installed file listed in <c>release.json</c>.</summary>
 public sealed record ReleaseFile(string Path, long Size, string Sha256);
 
-/// <summary>Контракт <c>release.json</c> (UPDATE-DESIGN §5): внутри каждого zip, строится CI детерминированно.</summary>
+/// <summary>The <c>release.json</c> contract: inside every zip, built deterministically by CI.</summary>
 public sealed record ReleaseManifest
 {
     public const string FileName = "release.json";
@@ -15,7 +15,7 @@ public sealed record ReleaseManifest
     public const int MaxBytes = 16 * 1024 * 1024;
     public const int MaxFiles = 20_000;
 
-    /// <summary>Файлы, без которых инсталляция не запустится.</summary>
+    /// <summary>Files without which the install will not start.</summary>
     public static readonly IReadOnlyList<string> RequiredFiles =
     [
         "MinoLor.exe",
@@ -54,7 +54,7 @@ public sealed record ReleaseManifest
         {
             if (f.ValueKind != System.Text.Json.JsonValueKind.Object) throw StrictJson.Invalid("files", "item is not an object");
             var path = StrictJson.String(f, "path", ReleasePath.MaxLength);
-            if (!ReleasePath.IsValid(path)) throw new UpdateException(UpdateError.ZipInvalidPath, path); // §11.4 переносимый синтаксис
+            if (!ReleasePath.IsValid(path)) throw new UpdateException(UpdateError.ZipInvalidPath, path); // portable syntax
             if (!seen.Add(ReleasePath.Key(path))) throw new UpdateException(UpdateError.ZipDuplicatePath, path);
             if (path.Equals(FileName, StringComparison.OrdinalIgnoreCase) ||
                 path.Equals(InstallManifestName, StringComparison.OrdinalIgnoreCase))
@@ -63,7 +63,7 @@ public sealed record ReleaseManifest
             list.Add(new ReleaseFile(path, size, StrictJson.Sha256(f, "sha256")));
         }
 
-        // Путь файла не может одновременно быть папкой другого файла.
+        // A file's path cannot also be the folder of another file.
         foreach (var f in list)
             for (var cut = f.Path.IndexOf('/'); cut >= 0; cut = f.Path.IndexOf('/', cut + 1))
                 if (seen.Contains(ReleasePath.Key(f.Path[..cut])))

@@ -3,14 +3,14 @@ using System.Linq;
 
 namespace MinoLor.Update;
 
-/// <summary>Безопасные относительные пути релиза (UPDATE-DESIGN §11.4): одна и та же проверка для
-/// <c>release.json</c> и для каждой записи архива — двух наборов проверок не бывает.</summary>
+/// <summary>Safe relative release paths: the same check for <c>release.json</c> and for every archive
+/// entry — there are never two sets of checks.</summary>
 public static class ReleasePath
 {
     public const int MaxLength = 400;
 
     /// <summary>
-    /// Относительный путь: прямые слэши, однопроходно переносимый; ровно та же проверка каждого компонента.
+    /// A relative path: forward slashes, portable in one pass; exactly the same check for every component.
     /// </summary>
     public static bool IsValid(string path)
     {
@@ -23,10 +23,10 @@ public static class ReleasePath
     public static bool IsValidSegment(string seg)
     {
         if (seg.Length is > 255 or 0 || seg is "." or "..") return false;
-        if (seg[^1] is ' ' or '.') return false; // доступ через Win32 обрезает молча (code.md §56)
+        if (seg[^1] is ' ' or '.') return false; // Win32 access trims these silently
         foreach (var c in seg)
             if (c < ' ' || c == 127 || "\"*/:<>?\\|".Contains(c)) return false;
-        var stem = seg; var cut = stem.IndexOf('.'); // устройства захватывают имена с любым суффиксом
+        var stem = seg; var cut = stem.IndexOf('.'); // device names take a name with any suffix
         if (cut >= 0) stem = stem[..cut];
         stem = stem.TrimEnd(' ').ToUpperInvariant();
         if (stem is "CON" or "PRN" or "AUX" or "NUL" or "CONIN$" or "CONOUT$") return false;
@@ -35,6 +35,6 @@ public static class ReleasePath
         return true;
     }
 
-    /// <summary>Ключ сравнения для коллизий регистра (UPDATE-DESIGN §11.4).</summary>
+    /// <summary>Comparison key for case collisions.</summary>
     public static string Key(string path) => path.ToUpperInvariant();
 }

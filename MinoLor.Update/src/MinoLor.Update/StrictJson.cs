@@ -7,7 +7,7 @@ using System.Text.Unicode;
 
 namespace MinoLor.Update;
 
-/// <summary>Строгий разбор: UTF-8 (BOM отбрасывается), без дубликатов, с жёсткими лимитами (UPDATE-DESIGN §6, §11.2).</summary>
+/// <summary>Strict parsing: UTF-8 (a BOM is dropped), no duplicates, hard limits.</summary>
 internal static class StrictJson
 {
     public static JsonDocument Parse(ReadOnlyMemory<byte> utf8, int maxBytes)
@@ -15,7 +15,7 @@ internal static class StrictJson
         if (utf8.Length > maxBytes) throw new UpdateException(UpdateError.ManifestTooLarge, $"{utf8.Length} > {maxBytes} B");
         var span = utf8.Span;
         if (span.Length >= 3 && span[0] == 0xEF && span[1] == 0xBB && span[2] == 0xBF)
-            utf8 = utf8[3..]; // BOM отбрасывается
+            utf8 = utf8[3..]; // the BOM is dropped
         if (!Utf8.IsValid(utf8.Span)) throw new UpdateException(UpdateError.ManifestInvalidJson, "invalid UTF-8");
         JsonDocument doc;
         try
@@ -51,7 +51,7 @@ internal static class StrictJson
         }
     }
 
-    // §27/§28: дубликаты ключей переживают парсер — проверяется всё дерево.
+    // Duplicate keys survive the parser, so the whole tree is checked.
     private static void CheckTree(JsonElement element)
     {
         switch (element.ValueKind)
@@ -68,7 +68,7 @@ internal static class StrictJson
                 foreach (var e in element.EnumerateArray()) CheckTree(e);
                 break;
             case JsonValueKind.String:
-                element.GetString(); // строка должна декодироваться
+                element.GetString(); // the string must decode
                 break;
         }
     }

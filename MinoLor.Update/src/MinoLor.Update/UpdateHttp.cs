@@ -191,7 +191,7 @@ public sealed class UpdateHttp : IDisposable
                 throw new UpdateException(UpdateError.HttpStatus, code.ToString());
             }
 
-            // Finální URI musí být stále v povoleném prefixu (defenzivní – handler redirekty už následovat nesmí).
+            // The final URI must still be within the allowed prefix (defensive: the handler may not follow redirects anyway).
             var finalUri = response.RequestMessage?.RequestUri;
             if (finalUri != null && !IsAllowed(finalUri))
             {

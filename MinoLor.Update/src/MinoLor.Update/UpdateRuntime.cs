@@ -2,10 +2,10 @@ using System.Runtime.InteropServices;
 
 namespace MinoLor.Update;
 
-/// <summary>Общие для клиента и обнователя утилиты.</summary>
+/// <summary>Utilities shared by the client and the updater.</summary>
 public static class UpdateRuntime
 {
-    /// <summary>RID процесса; arm64-процесс x64-эмуляцией не пользуется. x86-процесс берёт свой RID, чтобы ставить свой вариант.</summary>
+    /// <summary>The process's RID; an arm64 process does not use x64 emulation. An x86 process takes its own RID to install its own variant.</summary>
     public static string CurrentRid => RuntimeInformation.ProcessArchitecture switch
     {
         Architecture.X64 => "win-x64",

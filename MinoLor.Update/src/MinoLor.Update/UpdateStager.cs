@@ -4,10 +4,10 @@ using System.Security.Cryptography;
 
 namespace MinoLor.Update;
 
-/// <summary>Safe staging extraction: at most one verified archive per UI step (decision 9), bounded zip-bomb guard, path-traversal and duplicate-entry rejection, then full release.json file verification. Archive, extraction and hashing are bounded Stream work—never whole-file ReadAllBytes or an unbounded MemoryStream (ZIP32 CD bounded to MaxEntries in-process).</summary>
+/// <summary>Safe staging extraction: at most one verified archive per UI step, bounded zip-bomb guard, path-traversal and duplicate-entry rejection, then full release.json file verification. Archive, extraction and hashing are bounded Stream work—never whole-file ReadAllBytes or an unbounded MemoryStream (ZIP32 CD bounded to MaxEntries in-process).</summary>
 public static class UpdateStager
 {
-    public const int MaxEntries = 20_000;          // decision 16
+    public const int MaxEntries = 20_000;
     public const int MaxRatio = 200;
     public const long RatioCheckMinBytes = 64 * 1024;
 
@@ -34,7 +34,7 @@ public static class UpdateStager
         using var archive = new FileStream(archivePath, FileMode.Open, FileAccess.Read, FileShare.Read,
             bufferSize: 81920, FileOptions.SequentialScan);
         if (archive.Length != entry.Size)
-            throw new UpdateException(UpdateError.SizeMismatch, $"{archive.Length} ≠ {entry.Size}"); // decision 16
+            throw new UpdateException(UpdateError.SizeMismatch, $"{archive.Length} ≠ {entry.Size}");
         if (Convert.ToHexStringLower(SHA256.HashData(archive)) != entry.Sha256)
             throw new UpdateException(UpdateError.HashMismatch, entry.Archive);
         archive.Position = 0;
@@ -67,7 +67,7 @@ public static class UpdateStager
                 return Commit(loc, latest, entry, staging, releaseBytes, archive, archivePath, keepArchive);
             }
         }
-        // wide-catch-allowed: staging cleanup guard that rethrows (never swallows); catching everything is required so no
+        // Staging cleanup guard that rethrows (never swallows); catching everything is required so no
         // failure mode leaves a staging tree behind.
         catch
         {
@@ -77,7 +77,7 @@ public static class UpdateStager
         }
     }
 
-    /// <summary>Bounded entry inspection. ZipArchive already parsed the central directory of this one archive; at most one verified archive is in use per UI step (decision 9), so retaining its record table is bounded.</summary>
+    /// <summary>Bounded entry inspection. ZipArchive already parsed the central directory of this one archive; at most one verified archive is in use per UI step, so retaining its record table is bounded.</summary>
     private static (Dictionary<string, ZipArchiveEntry> Files, ReleaseManifest Release, byte[] ReleaseBytes) Inspect(
         ZipArchive zip, LatestManifest latest, ArchiveEntry entry)
     {
@@ -86,7 +86,7 @@ public static class UpdateStager
         catch (InvalidDataException ex) { throw new UpdateException(UpdateError.ZipInvalid, ex.Message, ex); }
 
         if (entries.Count > MaxEntries)
-            throw new UpdateException(UpdateError.ZipTooManyEntries, entries.Count.ToString()); // decision 16
+            throw new UpdateException(UpdateError.ZipTooManyEntries, entries.Count.ToString());
 
         var files = new Dictionary<string, ZipArchiveEntry>(StringComparer.Ordinal);
         var dirs = new List<string>();
@@ -125,7 +125,7 @@ public static class UpdateStager
 
             // Zip-bomb guard: a ratio alone never rejects a tiny compressible member. Empty is free; any non-empty
             // member needs a concrete expansion source, and only members bigger than the floor are capped.
-            // decision 16: declared uncompressed size also bounded BEFORE extraction/hashing
+            // The declared uncompressed size is also bounded BEFORE extraction/hashing.
             if (zipEntry.Length > 0 && (zipEntry.CompressedLength == 0 ||
                   (zipEntry.Length >= RatioCheckMinBytes && zipEntry.Length > zipEntry.CompressedLength * MaxRatio)))
                 throw new UpdateException(UpdateError.ZipRatio, $"{relative} {zipEntry.Length}/{zipEntry.CompressedLength}");
@@ -147,7 +147,7 @@ public static class UpdateStager
         if (!files.Remove("release.json", out var releaseEntry))
             throw new UpdateException(UpdateError.ReleaseMissing);
 
-        if (releaseEntry.Length > ReleaseManifest.MaxBytes) // files list is bounded by decision 16
+        if (releaseEntry.Length > ReleaseManifest.MaxBytes) // the files list is bounded
             throw new UpdateException(UpdateError.ManifestTooLarge, "release.json");
 
         var embedded = ReadEntry(releaseEntry, releaseEntry.Length, out _);
@@ -208,7 +208,7 @@ public static class UpdateStager
                 for (int read; (read = input.Read(buffer, 0, buffer.Length)) > 0;)
                 {
                     written += read;
-                    if (written > f.Size) // > listed size: decision 16
+                    if (written > f.Size) // > listed size
                         throw new UpdateException(UpdateError.ReleaseFileMismatch, f.Path + " longer than listed");
                     hasher.AppendData(buffer, 0, read);
                     output.Write(buffer, 0, read);
