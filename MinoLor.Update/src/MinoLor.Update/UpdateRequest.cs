@@ -3,12 +3,12 @@ using System.Text.Json.Serialization;
 namespace MinoLor.Update;
 
 /// <summary>
-/// One descriptor name to be moved with the active descriptor.
+/// One open document for the app to reopen after the update, with the page it was on.
 /// </summary>
 public sealed record UpdateRequestFile(string Path, int Page);
 
 /// <summary>
-/// Agent straight request for the updater. The operation (apply/cleanup) isn't named - the updater decides from the
+/// The agent's request to the updater. The operation (apply/cleanup) isn't named - the updater decides from the
 /// ready entry, so the agent and the updater can't get out of sync.
 /// </summary>
 public sealed record UpdateRequest(
